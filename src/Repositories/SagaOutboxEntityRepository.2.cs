@@ -1,0 +1,134 @@
+using Microsoft.EntityFrameworkCore;
+using Melnolio.Common.Infrastructure.DataBase;
+using Melnolio.Common.Infrastructure.DataBase.Repositories;
+using Melnolio.Common.Infrastructure.Sagas.Postgresql.Entities;
+
+namespace Melnolio.Common.Infrastructure.Sagas.Postgresql.Repositories;
+
+/// <summary>
+/// Repository for saga rows: batch pick-up for workers, lock release and idempotency lookups.
+/// </summary>
+internal sealed class SagaOutboxEntityRepository<TDbContext> :
+    DbRepository<TDbContext, Guid, SagaOutboxEntity>, ISagaOutboxEntityRepository
+    where TDbContext : BaseDbContext<TDbContext>, ISagaDbContext
+{
+    public SagaOutboxEntityRepository(TDbContext dbContext)
+        : base(dbContext)
+    {
+    }
+
+    /// <summary>
+    /// Only reads candidates and sets no lock, so two nodes polling at the same time can receive
+    /// the same rows.
+    /// </summary>
+    public async Task<IReadOnlyCollection<SagaOutboxEntity>> GetSagasForProcessing(
+        string nodeId,
+        int batchSize,
+        int lockTimeoutSeconds,
+        CancellationToken cancellationToken
+    )
+    {
+        var now = DateTimeOffset.UtcNow;
+
+        var query = await Search(
+            q => q
+                .Where(o =>
+                    (o.NextExecutionAt == null || o.NextExecutionAt <= now)
+                    &&
+                    (o.LockedBy == null ||
+                    o.LockedBy == nodeId ||
+                    o.LockedAt == null ||
+                    o.LockedAt.Value.AddSeconds(lockTimeoutSeconds) <= now)
+                )
+                .OrderBy(o => o.NextExecutionAt)
+                .Take(batchSize),
+            cancellationToken
+        );
+
+        return query;
+    }
+
+    /// <summary>
+    /// Returns quietly when the saga row no longer exists. Only LockedBy and LockedAt are written;
+    /// other fields loaded here are left out of the update.
+    /// </summary>
+    public async Task ReleaseLock(Guid sagaId, CancellationToken cancellationToken)
+    {
+        var entity = await GetById(sagaId, cancellationToken);
+
+        if (entity is null)
+        {
+            return;
+        }
+
+        entity.LockedBy = null;
+        entity.LockedAt = null;
+
+        await this.PartialUpdate(
+            entity,
+            f => f.LockedBy,
+            f => f.LockedAt,
+            cancellationToken: cancellationToken
+        );
+    }
+
+    public async Task<SagaOutboxEntity?> FindByIdempotencyKey(
+        Guid idempotencyKey,
+        string sagaType,
+        CancellationToken cancellationToken
+    )
+    {
+        // The unique (SagaType, IdempotencyKey) index allows only one match. The descending order
+        // makes the newest row win if more than one is ever present.
+        var entity = await Search(
+            q => q.Where(p =>
+                p.IdempotencyKey == idempotencyKey
+                &&
+                p.SagaType == sagaType)
+            .OrderByDescending(p => p.CreatedAt),
+            cancellationToken
+        );
+
+        return entity.FirstOrDefault();
+    }
+
+    public async Task<IReadOnlyCollection<SagaOutboxEntity>> FindByIdempotencyKeys(
+        IReadOnlyCollection<Guid> idempotencyKeys,
+        string sagaType,
+        CancellationToken cancellationToken
+    )
+    {
+        // Keys that have no matching row are simply missing from the result. An empty key list
+        // returns an empty result.
+        var query = await Search(
+            q => q.Where(p =>
+                idempotencyKeys.Contains(p.IdempotencyKey)
+                &&
+                p.SagaType == sagaType)
+            .OrderByDescending(p => p.CreatedAt),
+            cancellationToken
+        );
+
+        return query;
+    }
+
+    public async Task<IReadOnlyCollection<SagaOutboxEntity>> FindByIdempotencyKeys(
+        IReadOnlyCollection<Guid> idempotencyKeys,
+        IReadOnlyCollection<string> sagaTypes,
+        CancellationToken cancellationToken
+    )
+    {
+        // Matches any key combined with any type, so a key found under a type other than the one
+        // it was paired with still counts as a match.
+        var query = await Search(
+            q => q.Where(p =>
+                idempotencyKeys.Contains(p.IdempotencyKey)
+                &&
+                sagaTypes.Contains(p.SagaType))
+            .OrderByDescending(p => p.CreatedAt),
+            cancellationToken
+        );
+
+        return query;
+    }
+}

@@ -1,0 +1,91 @@
+using System.Linq.Expressions;
+using Microsoft.EntityFrameworkCore;
+using Melnolio.Common.Infrastructure.DataBase.Repositories;
+using Melnolio.Common.Infrastructure.Sagas.Models;
+using Melnolio.Common.Infrastructure.Sagas.Postgresql.Entities;
+
+namespace Melnolio.Common.Infrastructure.Sagas.Postgresql.Repositories;
+
+/// <summary>
+/// Repository for per-step progress rows. Each row belongs to one saga and, by the unique index on
+/// (SagaId, StepName), there is at most one row per step name within a saga.
+/// </summary>
+internal sealed class SagaStepProgressRepository<TDbContext> :
+    DbRepository<TDbContext, Guid, SagaStepProgressEntity>, ISagaStepProgressRepository
+    where TDbContext : Infrastructure.DataBase.BaseDbContext<TDbContext>, ISagaDbContext
+{
+    public SagaStepProgressRepository(TDbContext dbContext)
+        : base(dbContext)
+    {
+    }
+
+    public async Task<IReadOnlyCollection<SagaStepProgressEntity>> GetBySagaId(
+        Guid sagaId,
+        CancellationToken cancellationToken
+    )
+    {
+        // Ordered by CreatedAt so callers see steps in the order their progress rows were first
+        // created, not in key order.
+        var query = await Search(
+            q => q.Where(p => p.SagaId == sagaId),
+            q => q.OrderBy(p => p.CreatedAt),
+            cancellationToken
+        );
+
+        return query;
+    }
+
+    public async Task<SagaStepProgressEntity?> GetBySagaIdAndStepName(
+        Guid sagaId,
+        string stepName,
+        CancellationToken cancellationToken
+    )
+    {
+        // Relies on the unique (SagaId, StepName) index, so at most one row can match; returns
+        // null when the step has not started yet.
+        var entity = await FindBy(p => p.SagaId == sagaId && p.StepName == stepName, cancellationToken);
+        return entity;
+    }
+
+
+    /// <summary>
+    /// Returns the result of a single set-based update filtered by id, issued without loading the
+    /// row. Tracked copies of the same row in this context are not refreshed.
+    /// </summary>
+    public async Task<bool> MarkCompleted(Guid progressId, CancellationToken cancellationToken)
+    {
+        var now = DateTimeOffset.UtcNow;
+
+        // Clears the last error text and metadata on success, so a completed step never carries
+        // the error of an earlier failed attempt.
+        var result = await Update(
+            p => p.Id == progressId,
+            q => q.SetProperty(e => e.Status, SagaStepProgressStatus.Completed)
+                .SetProperty(e => e.LastAttemptAt, now)
+                .SetProperty(e => e.LastErrorMessage, (string?)null)
+                .SetProperty(e => e.LastErrorMetadata, (string?)null),
+            cancellationToken
+        );
+
+        return result;
+    }
+
+
+    /// <summary>
+    /// Unlike MarkCompleted, this keeps LastErrorMessage and LastErrorMetadata, so the error from
+    /// the failing attempt stays readable after the step is marked Failed.
+    /// </summary>
+    public async Task<bool> MarkFailed(Guid progressId, CancellationToken cancellationToken)
+    {
+        var now = DateTimeOffset.UtcNow;
+
+        var result = await Update(
+            p => p.Id == progressId,
+            q => q.SetProperty(e => e.Status, SagaStepProgressStatus.Failed)
+                .SetProperty(e => e.LastAttemptAt, now),
+            cancellationToken
+        );
+
+        return result;
+    }
+}
