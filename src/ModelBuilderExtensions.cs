@@ -5,7 +5,7 @@ namespace Melnolio.Common.Infrastructure.Sagas.Postgresql;
 public static class ModelBuilderExtensions
 {
 	/// <summary>
-	/// Adds the saga outbox, step progress and step history mappings to the model of whichever
+	/// Adds the saga outbox, step progress, step history and error inbox mappings to the model of whichever
 	/// context calls it.
 	/// </summary>
 	public static void ApplySagaEntityConfigurations(this ModelBuilder modelBuilder)
@@ -13,5 +13,6 @@ public static class ModelBuilderExtensions
 		modelBuilder.ApplyConfiguration(new Configurations.SagaOutboxEntityConfiguration());
 		modelBuilder.ApplyConfiguration(new Configurations.SagaStepProgressEntityConfiguration());
 		modelBuilder.ApplyConfiguration(new Configurations.SagaStepHistoryEntityConfiguration());
+		modelBuilder.Entity<Entities.SagaErrorInboxEntity>();
 	}
 }

@@ -52,7 +52,7 @@ internal sealed class PostgresqlSagaCleanupService<TSagaDbContext>(
 			// Ordering by CreatedAt then Id picks the oldest rows first, and the same rows on
 			// every run. ExecuteDeleteAsync runs a single statement without loading entities.
 			var affectedRows = await SagaDbContext.SagaOutboxEntity
-				.Where(saga => (saga.Status == SagaStatus.Completed || saga.Status == SagaStatus.Failed || saga.Status == SagaStatus.DeadLettered) && (saga.UpdatedAt ?? saga.CreatedAt) < cutoff)
+				.Where(saga => (saga.Status == SagaStatus.Completed || saga.Status == SagaStatus.Failed || saga.Status == SagaStatus.DeadLettered || saga.Status == SagaStatus.Compensated) && (saga.UpdatedAt ?? saga.CreatedAt) < cutoff)
 				.OrderBy(saga => saga.CreatedAt)
 					.ThenBy(saga => saga.Id)
 				.Take(batchSize)

@@ -6,6 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Melnolio.Common.Application.Tracing;
+using Melnolio.Common.Domain.DataBase.Repositories;
 using Melnolio.Common.Infrastructure.Sagas.Interfaces;
 using Melnolio.Common.Infrastructure.Sagas.Models;
 using Melnolio.Common.Infrastructure.Sagas.Postgresql.Entities;
@@ -288,8 +289,8 @@ internal sealed partial class SagaWorker : ISagaWorker
             return;
         }
 
-        // Progress is looked up by saga, step and isCompensation, so the forward run and the
-        // compensation run of the same step keep separate progress rows.
+        // Progress is looked up by saga and step, so the forward run and the compensation run of
+        // the same step share one progress row.
         var progress = await EnsureStepProgress(
             saga.Id,
             saga.TenantId,
@@ -818,14 +819,16 @@ internal sealed partial class SagaWorker : ISagaWorker
                 {
                     // The payload argument is null here, so a compensation retry always keeps the
                     // stored payload. Any UpdatedPayload from the compensation result is never
-                    // written.
+                    // written. The saga stays Compensating, so the retry runs the compensation
+                    // again and not the forward step.
                     var retried = await UpdateSagaForRetry(
                         saga.Id,
                         newAttempts,
                         nextRetryAt,
                         now,
                         null,
-                        cancellationToken);
+                        cancellationToken,
+                        SagaStatus.Compensating);
 
                     if (!retried)
                         return; // Саг уже в DLQ или удален — не сбрасываем его обратно в Pending
@@ -980,14 +983,16 @@ internal sealed partial class SagaWorker : ISagaWorker
                 return;
             }
 
-            // The result is not checked here because nothing follows the retry write.
+            // The result is not checked here because nothing follows the retry write. A compensation
+            // that threw stays Compensating, so its retry runs the compensation again.
             await UpdateSagaForRetry(
                 saga.Id,
                 newAttempts,
                 nextRetryAt,
                 DateTimeOffset.UtcNow,
                 null,
-                cancellationToken);
+                cancellationToken,
+                saga.Status == SagaStatus.Compensating ? SagaStatus.Compensating : SagaStatus.Pending);
         }
     }
 
@@ -1168,7 +1173,8 @@ internal sealed partial class SagaWorker : ISagaWorker
         DateTimeOffset nextRetryAt,
         DateTimeOffset updatedAt,
         byte[]? payload,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken,
+        SagaStatus status = SagaStatus.Pending)
     {
         Expression<Func<SagaOutboxEntity, bool>> guard = s =>
             s.Id == sagaId
@@ -1178,7 +1184,7 @@ internal sealed partial class SagaWorker : ISagaWorker
         var updatedCount = await _repository.Update(
             guard,
             [
-                entity => entity.SetProperty(e => e.Status, SagaStatus.Pending),
+                entity => entity.SetProperty(e => e.Status, status),
                 entity => entity.SetProperty(e => e.NextExecutionAt, nextRetryAt),
                 entity => entity.SetProperty(e => e.Attempts, attempts),
                 entity => entity.SetProperty(e => e.Payload, payload ?? entity.Payload),

@@ -34,5 +34,10 @@ public enum SagaStatus
     /// <summary>
     /// <see cref="OnForgotten"/> threw an exception. The event cannot be redelivered; manual investigation required
     /// </summary>
-    DeadLettered
+    DeadLettered,
+
+    /// <summary>
+    /// A compensation succeeded after a failed step — the SAGA is rolled back
+    /// </summary>
+    Compensated
 }

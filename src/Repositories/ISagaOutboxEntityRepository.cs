@@ -32,4 +32,9 @@ public interface ISagaOutboxEntityRepository : IDbRepository<Guid, SagaOutboxEnt
     /// Bulk search of entities by IdempotencyKey as part of sagaTypes
     /// </summary>
     Task<IReadOnlyCollection<SagaOutboxEntity>> FindByIdempotencyKeys(IReadOnlyCollection<Guid> idempotencyKeys, IReadOnlyCollection<string> sagaTypes, CancellationToken cancellationToken);
+
+    /// <summary>
+    /// Saves one row of the error inbox
+    /// </summary>
+    Task AddError(SagaErrorInboxEntity error, CancellationToken cancellationToken);
 }

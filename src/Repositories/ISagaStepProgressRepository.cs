@@ -33,4 +33,26 @@ public interface ISagaStepProgressRepository
     /// Marks step completion as failed
     /// </summary>
     Task<bool> MarkFailed(Guid progressId, CancellationToken cancellationToken);
+
+    /// <summary>
+    /// Gets the progress record of the step, inserting it (with configure applied) when there is none
+    /// </summary>
+    Task<SagaStepProgressEntity> FindOrInsertAsync(
+        Guid sagaId,
+        Guid tenantId,
+        string stepName,
+        bool isCompensation,
+        CancellationToken cancellationToken,
+        Action<SagaStepProgressEntity> configure);
+
+    /// <summary>
+    /// Marks a retried attempt: writes the error and attempts and sets the step back to Pending
+    /// </summary>
+    Task<bool> MarkRetried(
+        Guid progressId,
+        string errorMessage,
+        string? errorMetadata,
+        int attempts,
+        DateTimeOffset lastAttemptAt,
+        CancellationToken cancellationToken);
 }

@@ -8,15 +8,10 @@ namespace Melnolio.Common.Infrastructure.Sagas.Postgresql.Repositories;
 /// <summary>
 /// Repository for saga rows: batch pick-up for workers, lock release and idempotency lookups.
 /// </summary>
-internal sealed class SagaOutboxEntityRepository<TDbContext> :
+internal sealed partial class SagaOutboxEntityRepository<TDbContext> :
     DbRepository<TDbContext, Guid, SagaOutboxEntity>, ISagaOutboxEntityRepository
     where TDbContext : BaseDbContext<TDbContext>, ISagaDbContext
 {
-    public SagaOutboxEntityRepository(TDbContext dbContext)
-        : base(dbContext)
-    {
-    }
-
     /// <summary>
     /// Only reads candidates and sets no lock, so two nodes polling at the same time can receive
     /// the same rows.
@@ -33,6 +28,8 @@ internal sealed class SagaOutboxEntityRepository<TDbContext> :
         var query = await Search(
             q => q
                 .Where(o =>
+                    (o.Status == SagaStatus.Pending || o.Status == SagaStatus.Processing || o.Status == SagaStatus.Compensating)
+                    &&
                     (o.NextExecutionAt == null || o.NextExecutionAt <= now)
                     &&
                     (o.LockedBy == null ||
@@ -40,7 +37,7 @@ internal sealed class SagaOutboxEntityRepository<TDbContext> :
                     o.LockedAt == null ||
                     o.LockedAt.Value.AddSeconds(lockTimeoutSeconds) <= now)
                 )
-                .OrderBy(o => o.NextExecutionAt)
+                .ApplyProcessingOrder()
                 .Take(batchSize),
             cancellationToken
         );
@@ -92,43 +89,9 @@ internal sealed class SagaOutboxEntityRepository<TDbContext> :
         return entity.FirstOrDefault();
     }
 
-    public async Task<IReadOnlyCollection<SagaOutboxEntity>> FindByIdempotencyKeys(
-        IReadOnlyCollection<Guid> idempotencyKeys,
-        string sagaType,
-        CancellationToken cancellationToken
-    )
+    public async Task AddError(SagaErrorInboxEntity error, CancellationToken cancellationToken)
     {
-        // Keys that have no matching row are simply missing from the result. An empty key list
-        // returns an empty result.
-        var query = await Search(
-            q => q.Where(p =>
-                idempotencyKeys.Contains(p.IdempotencyKey)
-                &&
-                p.SagaType == sagaType)
-            .OrderByDescending(p => p.CreatedAt),
-            cancellationToken
-        );
-
-        return query;
-    }
-
-    public async Task<IReadOnlyCollection<SagaOutboxEntity>> FindByIdempotencyKeys(
-        IReadOnlyCollection<Guid> idempotencyKeys,
-        IReadOnlyCollection<string> sagaTypes,
-        CancellationToken cancellationToken
-    )
-    {
-        // Matches any key combined with any type, so a key found under a type other than the one
-        // it was paired with still counts as a match.
-        var query = await Search(
-            q => q.Where(p =>
-                idempotencyKeys.Contains(p.IdempotencyKey)
-                &&
-                sagaTypes.Contains(p.SagaType))
-            .OrderByDescending(p => p.CreatedAt),
-            cancellationToken
-        );
-
-        return query;
+        DbContext.Set<SagaErrorInboxEntity>().Add(error);
+        await DbContext.SaveChangesAsync(cancellationToken);
     }
 }

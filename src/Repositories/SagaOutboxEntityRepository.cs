@@ -10,18 +10,6 @@ internal sealed partial class SagaOutboxEntityRepository<TDbContext>(TDbContext 
     , ISagaOutboxEntityRepository
     where TDbContext : BaseDbContext<TDbContext>, ISagaDbContext
 {
-    /// <summary>
-    /// A key is unique only together with the saga type, so the same key under another saga type is
-    /// not a duplicate.
-    /// </summary>
-    public async Task<SagaOutboxEntity?> FindByIdempotencyKey(
-        Guid idempotencyKey,
-        string sagaType,
-        CancellationToken cancellationToken)
-    {
-        return await FindBy(s => s.IdempotencyKey == idempotencyKey && s.SagaType == sagaType, cancellationToken);
-    }
-
     public async Task<IReadOnlyCollection<SagaOutboxEntity>> FindByIdempotencyKeys(
         IReadOnlyCollection<Guid> idempotencyKeys,
         string sagaType,

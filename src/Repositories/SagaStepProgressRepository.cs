@@ -88,4 +88,62 @@ internal sealed class SagaStepProgressRepository<TDbContext> :
 
         return result;
     }
+
+    /// <summary>
+    /// The unique (SagaId, StepName) index allows one row per step, so the forward run and the
+    /// compensation of a step share it and the lookup goes by saga and step name.
+    /// </summary>
+    public async Task<SagaStepProgressEntity> FindOrInsertAsync(
+        Guid sagaId,
+        Guid tenantId,
+        string stepName,
+        bool isCompensation,
+        CancellationToken cancellationToken,
+        Action<SagaStepProgressEntity> configure
+    )
+    {
+        var existing = await GetBySagaIdAndStepName(sagaId, stepName, cancellationToken);
+        if (existing is not null)
+        {
+            return existing;
+        }
+
+        var now = DateTimeOffset.UtcNow;
+        var entity = new SagaStepProgressEntity
+        {
+            Id = Guid.CreateVersion7(),
+            SagaId = sagaId,
+            TenantId = tenantId,
+            StepName = stepName,
+            StepStartedAt = now,
+            CreatedAt = now,
+            Status = SagaStepProgressStatus.Pending,
+        };
+        configure(entity);
+
+        await Add(entity, cancellationToken);
+        return entity;
+    }
+
+    public async Task<bool> MarkRetried(
+        Guid progressId,
+        string errorMessage,
+        string? errorMetadata,
+        int attempts,
+        DateTimeOffset lastAttemptAt,
+        CancellationToken cancellationToken
+    )
+    {
+        var result = await Update(
+            p => p.Id == progressId,
+            q => q.SetProperty(e => e.Status, SagaStepProgressStatus.Pending)
+                .SetProperty(e => e.Attempts, attempts)
+                .SetProperty(e => e.LastAttemptAt, lastAttemptAt)
+                .SetProperty(e => e.LastErrorMessage, errorMessage)
+                .SetProperty(e => e.LastErrorMetadata, errorMetadata),
+            cancellationToken
+        );
+
+        return result;
+    }
 }
