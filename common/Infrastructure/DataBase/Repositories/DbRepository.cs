@@ -1,4 +1,5 @@
 using System.Linq.Expressions;
+using System.Reflection;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Query;
 using Melnolio.Common.Domain.DataBase.Repositories;
@@ -13,6 +14,13 @@ public abstract class DbRepository<TDbContext, TKey, TEntity>(TDbContext dbConte
     where TDbContext : BaseDbContext<TDbContext>
     where TEntity : class
 {
+    // The public SetProperty(property, valueExpression) of EF Core's setter builder
+    private static readonly MethodInfo SetPropertyWithValueExpression = typeof(UpdateSettersBuilder<TEntity>)
+        .GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly)
+        .Single(method => method.Name == nameof(UpdateSettersBuilder<TEntity>.SetProperty)
+            && method.GetParameters()[1].ParameterType.IsGenericType
+            && method.GetParameters()[1].ParameterType.GetGenericTypeDefinition() == typeof(Expression<>));
+
     /// <summary>
     /// Context of the repository
     /// </summary>
@@ -82,9 +90,9 @@ public abstract class DbRepository<TDbContext, TKey, TEntity>(TDbContext dbConte
                     // lambda over the same row, so it may read the stored columns
                     var call = (MethodCallExpression)setter.Body;
                     var property = (LambdaExpression)StripQuote(call.Arguments[1]);
-                    ((UpdateSettersBuilder)builder).SetProperty(
-                        property,
-                        Expression.Lambda(property.Type, call.Arguments[2], setter.Parameters));
+                    SetPropertyWithValueExpression.MakeGenericMethod(property.ReturnType).Invoke(
+                        builder,
+                        [property, Expression.Lambda(property.Type, call.Arguments[2], setter.Parameters)]);
                 }
             },
             cancellationToken);
