@@ -89,7 +89,7 @@ public abstract class DbRepository<TDbContext, TKey, TEntity>(TDbContext dbConte
                     // entity => entity.SetProperty(e => e.Property, value): the value becomes a
                     // lambda over the same row, so it may read the stored columns
                     var call = (MethodCallExpression)setter.Body;
-                    var property = (LambdaExpression)StripQuote(call.Arguments[1]);
+                    var property = (LambdaExpression)call.Arguments[1];
                     SetPropertyWithValueExpression.MakeGenericMethod(property.ReturnType).Invoke(
                         builder,
                         [property, Expression.Lambda(property.Type, call.Arguments[2], setter.Parameters)]);
@@ -116,9 +116,6 @@ public abstract class DbRepository<TDbContext, TKey, TEntity>(TDbContext dbConte
         entry.Property(MemberName(otherProperty)).IsModified = true;
         await DbContext.SaveChangesAsync(cancellationToken);
     }
-
-    private static Expression StripQuote(Expression expression) =>
-        expression is UnaryExpression { NodeType: ExpressionType.Quote } quote ? quote.Operand : expression;
 
     private static string MemberName(LambdaExpression property) =>
         ((MemberExpression)(property.Body is UnaryExpression unary ? unary.Operand : property.Body)).Member.Name;
