@@ -897,7 +897,8 @@ internal sealed partial class SagaWorker : ISagaWorker
         var compensationTimeout = _settings.CurrentValue.StepTimeoutSeconds;
         // Compensation gets its own deadline of StepTimeoutSeconds from now. When it expires,
         // ProcessSaga does not restart compensation, because Compensating sagas are exempt from
-        // the step-timeout check.
+        // the step-timeout check. Attempts starts again from zero, so the compensation gets its
+        // own MaxAttempts.
         DateTimeOffset? compensationTimeoutAt = compensationTimeout is not null
             ? now.AddSeconds(compensationTimeout.Value)
             : null;
@@ -907,7 +908,8 @@ internal sealed partial class SagaWorker : ISagaWorker
             SagaStatus.Compensating,
             cancellationToken,
             nextExecutionAt: now,
-            stepTimeoutAt: compensationTimeoutAt);
+            stepTimeoutAt: compensationTimeoutAt,
+            attempts: 0);
         if (!guarded)
             return false;
 
@@ -1100,7 +1102,8 @@ internal sealed partial class SagaWorker : ISagaWorker
         SagaStatus status,
         CancellationToken cancellationToken,
         DateTimeOffset? nextExecutionAt = null,
-        DateTimeOffset? stepTimeoutAt = null)
+        DateTimeOffset? stepTimeoutAt = null,
+        int? attempts = null)
     {
         var now = DateTimeOffset.UtcNow;
 
@@ -1118,6 +1121,7 @@ internal sealed partial class SagaWorker : ISagaWorker
                 entity => entity.SetProperty(e => e.Status, status),
                 entity => entity.SetProperty(e => e.NextExecutionAt, nextExecutionAt ?? now),
                 entity => entity.SetProperty(e => e.StepTimeoutAt, stepTimeoutAt),
+                entity => entity.SetProperty(e => e.Attempts, attempts ?? entity.Attempts),
                 entity => entity.SetProperty(e => e.UpdatedAt, now)
             ],
             cancellationToken);
@@ -1153,6 +1157,7 @@ internal sealed partial class SagaWorker : ISagaWorker
                 entity => entity.SetProperty(e => e.Status, SagaStatus.Processing),
                 entity => entity.SetProperty(e => e.NextExecutionAt, nextExecutionAt),
                 entity => entity.SetProperty(e => e.StepTimeoutAt, stepTimeoutAt),
+                entity => entity.SetProperty(e => e.Attempts, 0),
                 entity => entity.SetProperty(e => e.Payload, payload ?? entity.Payload),
                 entity => entity.SetProperty(e => e.UpdatedAt, now)
             ],

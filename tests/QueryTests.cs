@@ -45,7 +45,7 @@ public sealed class QueryTests
             var progress = await sp.GetRequiredService<ISagaStepProgressRepository>().GetBySagaId(id, None);
             Assert.Equal(["First", "Second"], progress.Select(p => p.StepName));
             var history = sp.GetRequiredService<ISagaStepHistoryRepository>();
-            Assert.Equal(["First:1", "First:2", "Second:2"], (await history.GetBySagaId(id, None)).Select(h => $"{h.StepName}:{h.AttemptNumber}"));
+            Assert.Equal(["First:1", "First:2", "Second:1"], (await history.GetBySagaId(id, None)).Select(h => $"{h.StepName}:{h.AttemptNumber}"));
             Assert.Equal([1, 2], (await history.GetBySagaStepProgressId(progress.First().Id, None)).Select(h => h.AttemptNumber));
             Assert.Empty(await history.GetBySagaId(Guid.NewGuid(), None));
             Assert.Equal(progress.Last().Id, (await sp.GetRequiredService<ISagaStepProgressRepository>().GetBySagaIdAndStepName(id, "Second", None))!.Id);
@@ -89,5 +89,7 @@ public sealed class QueryTests
         // Without NextExecutionAt the saga sorts by CreatedAt, which is the latest here
         Assert.Equal([ids[1], ids[3], ids[0]], batch.Select(saga => saga.Id));
         Assert.Equal(ids[2], (await host.InScope(sp => sp.GetRequiredService<ISagaOutboxEntityRepository>().GetSagasForProcessing("this-node", 9, 60, None))).Last().Id);
+        // The rows handed out are locked for this node, so another node polling now gets none of them
+        Assert.Equal([ids[8]], (await host.InScope(sp => sp.GetRequiredService<ISagaOutboxEntityRepository>().GetSagasForProcessing("other-node", 9, 60, None))).Select(saga => saga.Id));
     }
 }

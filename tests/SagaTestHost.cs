@@ -196,11 +196,14 @@ internal sealed class ScriptedOrchestrator(Script script) : ISagaOrchestrator<Te
 
     public async Task<SagaStepResult> Execute(SagaContext context, TestPayload payload, CancellationToken cancellationToken)
     {
-        // A step that throws does so from its task, as an async step would
+        // A step or compensation that throws does so from its task, as an async one would
         await Task.Yield();
         return script.Steps[context.CurrentStep](context, payload);
     }
 
-    public Task<CompensationResult> Compensate(SagaContext context, TestPayload payload, CancellationToken cancellationToken) =>
-        Task.FromResult(script.Compensations[context.CurrentStep](context, payload));
+    public async Task<CompensationResult> Compensate(SagaContext context, TestPayload payload, CancellationToken cancellationToken)
+    {
+        await Task.Yield();
+        return script.Compensations[context.CurrentStep](context, payload);
+    }
 }

@@ -72,22 +72,33 @@ public sealed class WorkerTests
         var progress = await host.Db(db => db.SagaStepProgressEntity.SingleAsync(p => p.SagaId == given));
         Assert.Equal((SagaStepProgressStatus.Pending, 1, "step Retry"), (progress.Status, progress.Attempts, progress.LastErrorMessage));
         Assert.Equal(SagaStepHistoryResult.Retry, (await host.History(given)).Single().Result);
+
+        // A step that succeeds after a retry hands the next step all its attempts
+        var recovered = 0;
+        host.Script.Steps["Recovers"] = (_, _) => ++recovered == 1 ? Script.Step(Retry, retryAt: DateTimeOffset.UtcNow) : Script.Step(Success, "Given");
+        var recovers = await host.Enqueue("Recovers", new TestPayload(1));
+        await host.Process(2);
+        saga = await host.Saga(recovers);
+        Assert.Equal((SagaStatus.Processing, "Given", 0), (saga.Status, saga.CurrentStep, saga.Attempts));
     }
 
     [Fact]
     public async Task Retry_at_max_attempts_compensates()
     {
-        await using var host = await SagaTestHost.Create();
+        await using var host = await SagaTestHost.Create(new() { ["SagaWorker:BackoffSettings:InitialDelay"] = "00:00:00" });
+        var compensations = 0;
         host.Script.Steps["First"] = (_, _) => Script.Step(Retry, retryAt: DateTimeOffset.UtcNow);
-        host.Script.Compensations["First"] = (_, _) => Script.Compensation(CompensationExecutionResult.Success);
+        host.Script.Compensations["First"] = (_, _) =>
+            Script.Compensation(++compensations == 1 ? CompensationExecutionResult.Retry : CompensationExecutionResult.Success);
 
         var id = await host.Enqueue("First", new TestPayload(1));
         await host.Process(3);
-        Assert.Equal(SagaStatus.Compensating, (await host.Saga(id)).Status);
-        await host.Process();
+        Assert.Equal((SagaStatus.Compensating, 0), ((await host.Saga(id)).Status, (await host.Saga(id)).Attempts));
+        await host.Process(2);
 
+        // The compensation counts its own attempts, so its first retry is not the last
         Assert.Equal(SagaStatus.Compensated, (await host.Saga(id)).Status);
-        Assert.Equal([false, false, false, true], (await host.History(id)).Select(h => h.IsCompensation));
+        Assert.Equal([false, false, false, true, true], (await host.History(id)).Select(h => h.IsCompensation));
     }
 
     [Fact]
@@ -129,13 +140,18 @@ public sealed class WorkerTests
     [InlineData(CompensationExecutionResult.Fail, "compensation Fail", 2)]
     [InlineData(CompensationExecutionResult.Retry, "Compensation max attempts reached", 1)]
     [InlineData(null, "Compensation not found for step First", 1)]
+    [InlineData(null, "compensation threw", 1, true)]
     public async Task A_compensation_that_fails_runs_out_or_is_missing_dead_letters(
-        CompensationExecutionResult? compensation, string error, int inboxRows)
+        CompensationExecutionResult? compensation, string error, int inboxRows, bool throws = false)
     {
-        await using var host = await SagaTestHost.Create();
+        await using var host = await SagaTestHost.Create(new() { ["SagaWorker:BackoffSettings:InitialDelay"] = "00:00:00" });
         var forwardRuns = 0;
         host.Script.Steps["First"] = (_, _) => { forwardRuns++; return Script.Step(Fail); };
-        if (compensation is { } result)
+        if (throws)
+        {
+            host.Script.Compensations["First"] = (_, _) => throw new InvalidOperationException("compensation threw");
+        }
+        else if (compensation is { } result)
         {
             host.Script.Compensations["First"] = (_, _) =>
                 new CompensationResult { ExecutionResult = result, ErrorMessage = "compensation " + result, NextRetryAt = DateTimeOffset.UtcNow };
@@ -147,7 +163,7 @@ public sealed class WorkerTests
         var saga = await host.Saga(id);
         Assert.Equal((SagaStatus.DeadLettered, error), (saga.Status, saga.ErrorMessage));
         Assert.Null(saga.NextExecutionAt);
-        // A compensation retry runs the compensation again, never the forward step
+        // A compensation retry, or one after it threw, runs the compensation again, never the forward step
         Assert.Equal(1, forwardRuns);
         Assert.Equal(inboxRows, await host.Db(db => db.SagaErrorInboxEntity.CountAsync()));
     }

@@ -13,8 +13,9 @@ internal sealed partial class SagaOutboxEntityRepository<TDbContext> :
     where TDbContext : BaseDbContext<TDbContext>, ISagaDbContext
 {
     /// <summary>
-    /// Only reads candidates and sets no lock, so two nodes polling at the same time can receive
-    /// the same rows.
+    /// Reads the candidates, then locks each one for the node with a guarded write. PostgreSQL
+    /// checks the lock condition again on the committed row, so of two nodes polling at the same
+    /// time only one locks a row, and the other leaves it out.
     /// </summary>
     public async Task<IReadOnlyCollection<SagaOutboxEntity>> GetSagasForProcessing(
         string nodeId,
@@ -42,7 +43,20 @@ internal sealed partial class SagaOutboxEntityRepository<TDbContext> :
             cancellationToken
         );
 
-        return query;
+        var locked = new List<SagaOutboxEntity>();
+        foreach (var saga in query)
+        {
+            if (await Update(
+                    o => o.Id == saga.Id
+                        && (o.LockedBy == null || o.LockedBy == nodeId || o.LockedAt == null || o.LockedAt.Value.AddSeconds(lockTimeoutSeconds) <= now),
+                    q => q.SetProperty(o => o.LockedBy, nodeId).SetProperty(o => o.LockedAt, now),
+                    cancellationToken))
+            {
+                locked.Add(saga);
+            }
+        }
+
+        return locked;
     }
 
     /// <summary>
