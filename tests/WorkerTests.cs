@@ -93,7 +93,8 @@ public sealed class WorkerTests
 
         var id = await host.Enqueue("First", new TestPayload(1));
         await host.Process(3);
-        Assert.Equal((SagaStatus.Compensating, 0), ((await host.Saga(id)).Status, (await host.Saga(id)).Attempts));
+        var saga = await host.Saga(id);
+        Assert.Equal((SagaStatus.Compensating, 0), (saga.Status, saga.Attempts));
         await host.Process(2);
 
         // The compensation counts its own attempts, so its first retry is not the last
