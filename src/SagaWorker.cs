@@ -1271,7 +1271,7 @@ internal sealed partial class SagaWorker : ISagaWorker
     {
         var now = DateTimeOffset.UtcNow;
 
-        var progress = await _stepProgressRepository.FindOrInsertAsync(
+        return await _stepProgressRepository.FindOrInsertAsync(
             sagaId,
             tenantId,
             stepName,
@@ -1284,8 +1284,6 @@ internal sealed partial class SagaWorker : ISagaWorker
                 entity.Attempts = currentAttempts;
                 entity.LastAttemptAt = now;
             });
-
-        return progress;
     }
 
     private async Task RecordStepHistory(

@@ -20,11 +20,10 @@ internal sealed class SagaStepHistoryRepository<TDbContext>(TDbContext dbContext
         Guid sagaId,
         CancellationToken cancellationToken)
     {
-        var result = await Search(
+        return await Search(
             q => q.Where(h => h.SagaId == sagaId),
             q => q.OrderBy(h => h.StartedAt).ThenBy(h => h.AttemptNumber),
             cancellationToken);
-        return result;
     }
 
     /// <summary>
@@ -34,10 +33,9 @@ internal sealed class SagaStepHistoryRepository<TDbContext>(TDbContext dbContext
         Guid sagaStepProgressId,
         CancellationToken cancellationToken)
     {
-        var result = await Search(
+        return await Search(
             q => q.Where(h => h.SagaStepProgressId == sagaStepProgressId),
             q => q.OrderBy(h => h.StartedAt).ThenBy(h => h.AttemptNumber),
             cancellationToken);
-        return result;
     }
 }

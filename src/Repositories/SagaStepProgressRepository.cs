@@ -26,13 +26,11 @@ internal sealed class SagaStepProgressRepository<TDbContext> :
     {
         // Ordered by CreatedAt so callers see steps in the order their progress rows were first
         // created, not in key order.
-        var query = await Search(
+        return await Search(
             q => q.Where(p => p.SagaId == sagaId),
             q => q.OrderBy(p => p.CreatedAt),
             cancellationToken
         );
-
-        return query;
     }
 
     public async Task<SagaStepProgressEntity?> GetBySagaIdAndStepName(
@@ -43,8 +41,7 @@ internal sealed class SagaStepProgressRepository<TDbContext> :
     {
         // Relies on the unique (SagaId, StepName) index, so at most one row can match; returns
         // null when the step has not started yet.
-        var entity = await FindBy(p => p.SagaId == sagaId && p.StepName == stepName, cancellationToken);
-        return entity;
+        return await FindBy(p => p.SagaId == sagaId && p.StepName == stepName, cancellationToken);
     }
 
 
@@ -58,7 +55,7 @@ internal sealed class SagaStepProgressRepository<TDbContext> :
 
         // Clears the last error text and metadata on success, so a completed step never carries
         // the error of an earlier failed attempt.
-        var result = await Update(
+        return await Update(
             p => p.Id == progressId,
             q => q.SetProperty(e => e.Status, SagaStepProgressStatus.Completed)
                 .SetProperty(e => e.LastAttemptAt, now)
@@ -66,8 +63,6 @@ internal sealed class SagaStepProgressRepository<TDbContext> :
                 .SetProperty(e => e.LastErrorMetadata, (string?)null),
             cancellationToken
         );
-
-        return result;
     }
 
 
@@ -79,14 +74,12 @@ internal sealed class SagaStepProgressRepository<TDbContext> :
     {
         var now = DateTimeOffset.UtcNow;
 
-        var result = await Update(
+        return await Update(
             p => p.Id == progressId,
             q => q.SetProperty(e => e.Status, SagaStepProgressStatus.Failed)
                 .SetProperty(e => e.LastAttemptAt, now),
             cancellationToken
         );
-
-        return result;
     }
 
     /// <summary>
@@ -134,7 +127,7 @@ internal sealed class SagaStepProgressRepository<TDbContext> :
         CancellationToken cancellationToken
     )
     {
-        var result = await Update(
+        return await Update(
             p => p.Id == progressId,
             q => q.SetProperty(e => e.Status, SagaStepProgressStatus.Pending)
                 .SetProperty(e => e.Attempts, attempts)
@@ -143,7 +136,5 @@ internal sealed class SagaStepProgressRepository<TDbContext> :
                 .SetProperty(e => e.LastErrorMetadata, errorMetadata),
             cancellationToken
         );
-
-        return result;
     }
 }
