@@ -18,7 +18,7 @@ internal sealed partial class SagaWorker
         entity => entity.SetProperty(e => e.ErrorMessage, errorMessage),
         entity => entity.SetProperty(e => e.ErrorMetadata, errorMetadataJson),
         entity => entity.SetProperty(e => e.UpdatedAt, now),
-        entity => entity.SetProperty(e => e.NextExecutionAt, (DateTimeOffset?)null),
-        entity => entity.SetProperty(e => e.StepTimeoutAt, (DateTimeOffset?)null)
+        entity => entity.SetProperty(e => e.NextExecutionAt, null),
+        entity => entity.SetProperty(e => e.StepTimeoutAt, null)
     ];
 }

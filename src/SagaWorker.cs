@@ -811,7 +811,7 @@ internal sealed partial class SagaWorker : ISagaWorker
                         saga.Id);
                     await MoveToDlq(
                         saga.Id,
-                        $"Compensation max attempts reached",
+                        "Compensation max attempts reached",
                         null,
                         cancellationToken);
                 }

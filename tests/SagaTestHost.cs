@@ -35,7 +35,7 @@ internal sealed class SagaTestHost : IAsyncDisposable
 
     public Script Script => Host.Services.GetRequiredService<Script>();
 
-    public OpenTelemetryProvider Telemetry => (OpenTelemetryProvider)Host.Services.GetRequiredService<IOpenTelemetryProvider>();
+    public IOpenTelemetryProvider Telemetry => Host.Services.GetRequiredService<IOpenTelemetryProvider>();
 
     /// <summary>
     /// Builds the host with <paramref name="register"/> (AddSagaServices by default) and creates the schema
