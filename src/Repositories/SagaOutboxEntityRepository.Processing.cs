@@ -26,7 +26,7 @@ internal sealed partial class SagaOutboxEntityRepository<TDbContext> :
     {
         var now = DateTimeOffset.UtcNow;
 
-        var query = await Search(
+        var candidates = await Search(
             q => q
                 .Where(o =>
                     (o.Status == SagaStatus.Pending || o.Status == SagaStatus.Processing || o.Status == SagaStatus.Compensating)
@@ -44,7 +44,7 @@ internal sealed partial class SagaOutboxEntityRepository<TDbContext> :
         );
 
         var locked = new List<SagaOutboxEntity>();
-        foreach (var saga in query)
+        foreach (var saga in candidates)
         {
             if (await Update(
                     o => o.Id == saga.Id
@@ -91,7 +91,7 @@ internal sealed partial class SagaOutboxEntityRepository<TDbContext> :
     {
         // The unique (SagaType, IdempotencyKey) index allows only one match. The descending order
         // makes the newest row win if more than one is ever present.
-        var entity = await Search(
+        var matches = await Search(
             q => q.Where(p =>
                 p.IdempotencyKey == idempotencyKey
                 &&
@@ -100,7 +100,7 @@ internal sealed partial class SagaOutboxEntityRepository<TDbContext> :
             cancellationToken
         );
 
-        return entity.FirstOrDefault();
+        return matches.FirstOrDefault();
     }
 
     public async Task AddError(SagaErrorInboxEntity error, CancellationToken cancellationToken)
