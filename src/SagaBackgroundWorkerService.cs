@@ -18,11 +18,6 @@ internal sealed class SagaBackgroundWorkerService(
 {
 	private const int ShutdownTimeoutSeconds = 30;
 
-	private IServiceScopeFactory serviceScopeFactory = serviceScopeFactory;
-	private ILogger<SagaBackgroundWorkerService> logger = logger;
-	private IOptionsMonitor<SagaWorkerSettings> settings = settings;
-	private ISagaProcessingTrigger sagaProcessingTrigger = sagaProcessingTrigger;
-
 	private DateTimeOffset _nextTtlSweepAt = DateTimeOffset.MinValue;
 
 	protected override async Task ExecuteAsync(CancellationToken stoppingToken)

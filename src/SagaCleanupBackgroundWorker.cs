@@ -14,10 +14,6 @@ internal sealed class SagaCleanupBackgroundWorker(
 	IOptionsMonitor<SagaCleanupSettings> cleanupSettings,
 	ILogger<SagaCleanupBackgroundWorker> logger) : BackgroundService
 {
-	private IServiceScopeFactory serviceScopeFactory = serviceScopeFactory;
-	private IOptionsMonitor<SagaCleanupSettings> cleanupSettings = cleanupSettings;
-	private ILogger<SagaCleanupBackgroundWorker> logger = logger;
-
 	protected override async Task ExecuteAsync(CancellationToken stoppingToken)
 	{
 		// Shutdown cancellation, whether from the tick wait or rethrown by RunCleanup, ends the
