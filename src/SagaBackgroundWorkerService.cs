@@ -16,7 +16,7 @@ internal sealed class SagaBackgroundWorkerService(
 	IOptionsMonitor<SagaWorkerSettings> settings,
 	ISagaProcessingTrigger sagaProcessingTrigger) : BackgroundService
 {
-	private const int ShutdownTimeoutSeconds = 30;
+	private const int PassTimeoutSeconds = 30;
 
 	private DateTimeOffset _nextTtlSweepAt = DateTimeOffset.MinValue;
 
@@ -96,11 +96,11 @@ internal sealed class SagaBackgroundWorkerService(
 		await ReapExpiredSagasIfDue(worker, stoppingToken);
 
 		// A pass is cut off after 30 seconds, or earlier on shutdown.
-		using var shutdownCts = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);
-		shutdownCts.CancelAfter(TimeSpan.FromSeconds(ShutdownTimeoutSeconds));
+		using var passCts = CancellationTokenSource.CreateLinkedTokenSource(stoppingToken);
+		passCts.CancelAfter(TimeSpan.FromSeconds(PassTimeoutSeconds));
 
 		logger.LogTrace("Запуск Saga Worker service");
-		await worker.Process(shutdownCts.Token);
+		await worker.Process(passCts.Token);
 		logger.LogTrace("Saga Worker service завершил работу");
 	}
 
