@@ -237,7 +237,7 @@ internal sealed partial class SagaWorker : ISagaWorker
         {
             _logger.LogError(ex, "Ошибка при обработке Saga {SagaId}", saga.Id);
             activity.SetStatus(ActivityStatusCode.Error, "Failed to process saga");
-            activity.AddExceptions(ex);
+            activity.AddException(ex);
 
             // Any exception is handled as a retryable error, which runs through HandleSagaError.
             // That includes exceptions thrown by reflection-invoked steps and by JSON
